@@ -1,0 +1,5 @@
+namespace BrasaRia.Desktop.Core.Billing;
+public interface IBillingBrowser
+{
+    void Open(string url);
+}
