@@ -1,0 +1,5 @@
+namespace BrasaRia.Desktop.Infrastructure.Config;
+public sealed class WindowsClientSettings
+{
+    public string OpenVpnExecutablePath{get;set;}="";
+}
