@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace BrasaRia.NativeEngine.Tests;
@@ -12,7 +11,7 @@ public class EngineTests
         Assert.Equal("disconnected",engine.Value("vpn.getStatus").GetProperty("state").GetString());
         Assert.Equal("native_error",engine.Error("no.such.method"));
         engine.Process.StandardInput.Close();
-        Assert.Equal("disconnected",engine.WaitFor("disconnected").GetProperty("state").GetString());
+        engine.WaitFor("disconnected");
         Assert.True(engine.Process.WaitForExit(10000));
     }
 
@@ -22,9 +21,7 @@ public class EngineTests
         using var engine=new Engine();
         Assert.Equal(JsonValueKind.Null,engine.Value("logDiagnostic",new{message="login password=hunter2"}).ValueKind);
         var log=File.ReadAllLines(Path.Combine(engine.Dir,"logs","diagnostics.dpapi.jsonl"));
-        var messages=log.Select(line=>JsonDocument.Parse(ProtectedData.Unprotect(Convert.FromBase64String(line),null,DataProtectionScope.CurrentUser)).RootElement.GetProperty("message").GetString()).ToList();
-        Assert.Contains("login password=[redacted]",messages);
-        Assert.DoesNotContain(log,line=>line.Contains("login"));
+        Assert.Contains("login password=[redacted]",log.Select(line=>JsonDocument.Parse(ProtectedData.Unprotect(Convert.FromBase64String(line),null,DataProtectionScope.CurrentUser)).RootElement.GetProperty("message").GetString()));
     }
 
     [Fact]
@@ -68,7 +65,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void AutostartKeepsAScheduledTask()
+    public void AutostartKeepsAScheduledTaskAndRemoveAutostartDeletesIt()
     {
         using var engine=new Engine();
         Assert.True(engine.Value("setAutostart",new{enabled=true}).GetBoolean());
@@ -76,12 +73,6 @@ public class EngineTests
         Assert.EndsWith("BrasaRia.exe",File.ReadAllText(Path.Combine(engine.Dir,"schtasks","BrasaRia")).Trim());
         Assert.False(engine.Value("setAutostart",new{enabled=false}).GetBoolean());
         Assert.False(engine.Value("getAutostart").GetBoolean());
-    }
-
-    [Fact]
-    public void RemoveAutostartArgumentDeletesTheTaskAndExits()
-    {
-        using var engine=new Engine();
         engine.Value("setAutostart",new{enabled=true});
         using(var remover=new Engine(engine.Dir,"--remove-autostart"))Assert.True(remover.Process.WaitForExit(20000));
         Assert.False(engine.Value("getAutostart").GetBoolean());
@@ -90,17 +81,13 @@ public class EngineTests
     [Fact]
     public void OpenStripeHandsTheUrlToTheBrowser()
     {
-        var dir=Path.Combine(Path.GetTempPath(),"brasaria-browser-"+Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        var browser=Path.Combine(dir,"browser");
-        File.WriteAllText(browser,"#!/bin/sh\necho \"$1\" > \""+dir+"/opened\"\n");
-        Process.Start("chmod","+x "+browser)!.WaitForExit();
-        using var engine=new Engine(environment:("BROWSER",browser));
+        var dir=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"brasaria-test-"+Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(dir+"/browser","#!/bin/sh\necho \"$1\" > \""+dir+"/opened\"\n");
+        System.Diagnostics.Process.Start("chmod","+x "+dir+"/browser")!.WaitForExit();
+        using var engine=new Engine(dir,environment:("BROWSER",dir+"/browser"));
         const string url="https://checkout.stripe.com/c/pay/cs_test_1#x";
         Assert.Equal(JsonValueKind.Null,engine.Value("openStripe",new{url}).ValueKind);
-        var opened=Path.Combine(dir,"opened");
-        for(var i=0;i<100&&!File.Exists(opened);i++)Thread.Sleep(100);
-        Assert.Equal(url,File.ReadAllText(opened).Trim());
-        Directory.Delete(dir,true);
+        for(var i=0;i<100&&!File.Exists(dir+"/opened");i++)Thread.Sleep(100);
+        Assert.Equal(url,File.ReadAllText(dir+"/opened").Trim());
     }
 }

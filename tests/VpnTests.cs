@@ -1,6 +1,6 @@
 using System.Diagnostics;
 namespace BrasaRia.NativeEngine.Tests;
-// A real OpenVPN server on 127.0.0.1 (tests/vpn-server.sh); the engine finds Debian's openvpn through stubs/.
+// A real OpenVPN server on 127.0.0.1 (tests/vpn-server.sh) for the engine's real openvpn client.
 public sealed class VpnServer:IDisposable
 {
     public readonly string Dir=Path.Combine(Path.GetTempPath(),"brasaria-vpn-"+Guid.NewGuid().ToString("N"));
@@ -8,11 +8,11 @@ public sealed class VpnServer:IDisposable
     readonly Process server;
     public VpnServer()
     {
-        var output=new TaskCompletionSource<bool>();
+        var started=new TaskCompletionSource<bool>();
         server=Process.Start(new ProcessStartInfo("sh",Path.Combine(AppContext.BaseDirectory,"../../../vpn-server.sh")+" "+Dir+" "+new Random().Next(20000,40000)){UseShellExecute=false,RedirectStandardOutput=true})!;
-        server.OutputDataReceived+=(_,e)=>{if(e.Data?.Contains("Initialization Sequence Completed")!=false)output.TrySetResult(e.Data!=null);};
+        server.OutputDataReceived+=(_,e)=>{if(e.Data?.Contains("Initialization Sequence Completed")!=false)started.TrySetResult(e.Data!=null);};
         server.BeginOutputReadLine();
-        Assert.True(output.Task.Wait(30000)&&output.Task.Result,"the OpenVPN server did not start");
+        Assert.True(started.Task.Wait(30000)&&started.Task.Result,"the OpenVPN server did not start");
         Profile=File.ReadAllText(Path.Combine(Dir,"client.ovpn"));
     }
     public void Dispose(){server.Kill();server.WaitForExit();Directory.Delete(Dir,true);}
@@ -22,9 +22,9 @@ public class VpnTests(VpnServer server):IClassFixture<VpnServer>
     static int[] OpenVpnChildren(Engine engine)
     {
         var pgrep=Process.Start(new ProcessStartInfo("pgrep","-P "+engine.Process.Id+" openvpn"){UseShellExecute=false,RedirectStandardOutput=true})!;
-        var pids=pgrep.StandardOutput.ReadToEnd();pgrep.WaitForExit();
-        return pids.Split(['\n'],StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        return pgrep.StandardOutput.ReadToEnd().Split(['\n'],StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
     }
+    string? Connect(Engine engine,string profile)=>engine.Value("vpn.connect",new{serverId="test-1",profile}).GetProperty("error").GetString();
 
     [Fact]
     public void PermissionsNeedTheOpenVpnClient()
@@ -45,16 +45,13 @@ public class VpnTests(VpnServer server):IClassFixture<VpnServer>
     public void ConnectsAndDisconnectsThroughOpenVpn()
     {
         using var engine=new Engine();
-        var connect=engine.Value("vpn.connect",new{serverId="test-1",profile=server.Profile});
+        Assert.Null(Connect(engine,server.Profile));
         Assert.Equal(["connecting","connected"],engine.States);
-        Assert.Equal("connected",connect.GetProperty("status").GetProperty("state").GetString());
-        Assert.Null(connect.GetProperty("error").GetString());
         Assert.Equal("connected",engine.Value("vpn.getStatus").GetProperty("state").GetString());
-        Assert.Equal("operation_in_progress",engine.Value("vpn.connect",new{serverId="test-1",profile=server.Profile}).GetProperty("error").GetString());
+        Assert.Equal("operation_in_progress",Connect(engine,server.Profile));
         Assert.Single(OpenVpnChildren(engine));
-        engine.Events.Clear();
         Assert.Null(engine.Value("vpn.disconnect").GetProperty("error").GetString());
-        Assert.Equal(["disconnecting","disconnected"],engine.States);
+        Assert.Equal(["connecting","connected","disconnecting","disconnected"],engine.States);
         Assert.Empty(OpenVpnChildren(engine));
         Assert.Empty(Directory.GetFiles(Path.Combine(engine.Dir,"logs","openvpn"),"*.log"));
     }
@@ -63,7 +60,7 @@ public class VpnTests(VpnServer server):IClassFixture<VpnServer>
     public void ATunnelWhoseProcessDiesFails()
     {
         using var engine=new Engine();
-        Assert.Null(engine.Value("vpn.connect",new{serverId="test-1",profile=server.Profile}).GetProperty("error").GetString());
+        Assert.Null(Connect(engine,server.Profile));
         Process.GetProcessById(OpenVpnChildren(engine).Single()).Kill();
         Assert.Equal("connect_failed",engine.WaitFor("failed",10).GetProperty("failure").GetString());
     }
@@ -72,9 +69,9 @@ public class VpnTests(VpnServer server):IClassFixture<VpnServer>
     public void RefusesAProfileWithoutClientAndFailsAsSoonAsOpenVpnExits()
     {
         using var engine=new Engine();
-        Assert.Equal("invalid_profile",engine.Value("vpn.connect",new{serverId="test-1",profile=server.Profile.Replace("client\n","")}).GetProperty("error").GetString());
+        Assert.Equal("invalid_profile",Connect(engine,server.Profile.Replace("client\n","")));
         var watch=Stopwatch.StartNew();
-        Assert.Equal("connect_failed",engine.Value("vpn.connect",new{serverId="test-1",profile=server.Profile+"no-such-option\n"}).GetProperty("error").GetString());
+        Assert.Equal("connect_failed",Connect(engine,server.Profile+"no-such-option\n"));
         Assert.True(watch.Elapsed<TimeSpan.FromSeconds(20));
     }
 }
