@@ -70,7 +70,7 @@ public class EngineTests
         using var engine=new Engine();
         Assert.True(engine.Value("setAutostart",new{enabled=true}).GetBoolean());
         Assert.True(engine.Value("getAutostart").GetBoolean());
-        Assert.EndsWith("BrasaRia.exe",File.ReadAllText(Path.Combine(engine.Dir,"schtasks","BrasaRia")).Trim());
+        Assert.Equal("\""+Path.Combine(AppContext.BaseDirectory,"BrasaRia.exe")+"\"",File.ReadAllText(Path.Combine(engine.Dir,"schtasks","BrasaRia")).Trim());
         Assert.False(engine.Value("setAutostart",new{enabled=false}).GetBoolean());
         Assert.False(engine.Value("getAutostart").GetBoolean());
         engine.Value("setAutostart",new{enabled=true});

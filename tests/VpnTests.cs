@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 namespace BrasaRia.NativeEngine.Tests;
 // A real OpenVPN server on 127.0.0.1 (tests/vpn-server.sh) for the engine's real openvpn client.
 public sealed class VpnServer:IDisposable
@@ -45,7 +46,10 @@ public class VpnTests(VpnServer server):IClassFixture<VpnServer>
     public void ConnectsAndDisconnectsThroughOpenVpn()
     {
         using var engine=new Engine();
-        Assert.Null(Connect(engine,server.Profile));
+        engine.Send(JsonSerializer.Serialize(new{id=0,method="vpn.connect",args=new{serverId="test-1",profile=server.Profile}}));
+        Assert.Equal("operation_in_progress",Connect(engine,server.Profile));
+        engine.WaitFor("connected");
+        Assert.Equal(JsonValueKind.Null,engine.Next().GetProperty("value").GetProperty("error").ValueKind);
         Assert.Equal(["connecting","connected"],engine.States);
         Assert.Equal("connected",engine.Value("vpn.getStatus").GetProperty("state").GetString());
         Assert.Equal("operation_in_progress",Connect(engine,server.Profile));

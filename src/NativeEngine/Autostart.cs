@@ -12,7 +12,7 @@ internal static class Autostart
     public static bool Read()=>Schtasks("/Query /TN "+TaskName)==0;
     public static bool Set(bool enabled)
     {
-        Schtasks(enabled?"/Create /F /TN "+TaskName+" /SC ONLOGON /RL HIGHEST /TR \""+Path.Combine(AppContext.BaseDirectory,"BrasaRia.exe")+"\"":"/Delete /F /TN "+TaskName);
+        Schtasks(enabled?"/Create /F /TN "+TaskName+" /SC ONLOGON /RL HIGHEST /TR \"\\\""+Path.Combine(AppContext.BaseDirectory,"BrasaRia.exe")+"\\\"\"":"/Delete /F /TN "+TaskName);
         return Read();
     }
     public static void RemoveInstalledTasks()=>Schtasks("/Delete /F /TN "+TaskName);

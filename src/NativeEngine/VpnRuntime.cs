@@ -35,7 +35,7 @@ internal sealed class VpnRuntime
     {
         lock(sync)
         {
-            if((stopping!=null&&!stopping.IsCompleted)||(connection.IsCompleted&&state is"connected" or"reconnecting"))return Task.FromResult(Result("operation_in_progress"));
+            if((stopping!=null&&!stopping.IsCompleted)||!connection.IsCompleted||state is"connected" or"reconnecting")return Task.FromResult(Result("operation_in_progress"));
             if(!Regex.IsMatch(id,@"^[A-Za-z0-9_.-]{1,128}$")||profile.Length>512*1024||!Regex.IsMatch(profile,@"(?m)^\s*client\s*$"))return Task.FromResult(Result("invalid_profile"));
             connecting=new CancellationTokenSource();var task=ConnectCore(id,profile,connecting.Token);connection=task;return task;
         }
