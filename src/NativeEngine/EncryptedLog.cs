@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using BrasaRia.Desktop.Core.Abstractions;
 using BrasaRia.Desktop.Infrastructure.Config;
 namespace BrasaRia.NativeEngine;
@@ -11,9 +12,9 @@ internal sealed class EncryptedLog:IAppLogger
     public void Error(string message,Exception? exception=null,string? correlationId=null)=>Write("error",message+" "+exception?.GetType().Name);
     public static void Write(string kind,string message)
     {
-        var safe=System.Text.RegularExpressions.Regex.Replace(message,"(?i)(password|token|authorization|x-app-key)\\s*[:=]\\s*\\S+","$1=[redacted]");
-        safe=System.Text.RegularExpressions.Regex.Replace(safe,"(?s)-----BEGIN .*?-----.*?-----END .*?-----","[redacted key material]");
-        safe=System.Text.RegularExpressions.Regex.Replace(safe,"[A-Za-z0-9_+/=-]{40,}","[redacted opaque value]");
+        var safe=Regex.Replace(message,"(?i)(password|token|authorization|x-app-key)\\s*[:=]\\s*\\S+","$1=[redacted]");
+        safe=Regex.Replace(safe,"(?s)-----BEGIN .*?-----.*?-----END .*?-----","[redacted key material]");
+        safe=Regex.Replace(safe,"[A-Za-z0-9_+/=-]{40,}","[redacted opaque value]");
         var plain=JsonSerializer.SerializeToUtf8Bytes(new{at=DateTimeOffset.UtcNow,kind,message=safe});
         try
         {

@@ -2,6 +2,7 @@ using BrasaRia.Desktop.Core.Models;
 using BrasaRia.Desktop.Infrastructure.Config;
 using BrasaRia.Desktop.Infrastructure.Logging;
 using BrasaRia.Desktop.Infrastructure.Vpn;
+using System.Security.Principal;
 using System.Text.RegularExpressions;
 namespace BrasaRia.NativeEngine;
 internal sealed class VpnRuntime
@@ -27,7 +28,7 @@ internal sealed class VpnRuntime
     private object Result(string? error=null)=>new{status=Status,error};
     public async Task<string> Permission(bool request=false)
     {
-        var admin=new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        var admin=new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
         if(!admin)return"required";if(!request)return WindowsClientPaths.GetOpenVpnExecutableCandidatePaths().Any(File.Exists)?"granted":"unavailable";
         return(await client.EnsureClientReadyAsync(CancellationToken.None)).Success?"granted":"unavailable";
     }
